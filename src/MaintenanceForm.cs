@@ -88,7 +88,7 @@ sealed class MaintenanceForm : Form {
         // Only focuses the Uninstall button; the user must still click it.
         if (options.Action=="uninstall") ActiveControl=_remove;
         RefreshInstallation(); }
-    void BrowseRoot() { using var dialog=new FolderBrowserDialog{Description="Choose the OBS folder",UseDescriptionForTitle=true,ShowNewFolderButton=false};
+    void BrowseRoot() { using var dialog=new FolderBrowserDialog{Description="Choose the OBS folder",ShowNewFolderButton=false};
         // Assigning _root.Text raises TextChanged, which refreshes the installation and the notes.
         if (Directory.Exists(_root.Text)) dialog.SelectedPath=_root.Text; if (dialog.ShowDialog(this)==DialogResult.OK) _root.Text=dialog.SelectedPath; }
     /// <summary>

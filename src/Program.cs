@@ -65,7 +65,9 @@ static class Program
                 return 0;
             }
 
+#if NET
             Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             using var maintenance = new MaintenanceForm(engine, options);

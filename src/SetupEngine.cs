@@ -695,7 +695,7 @@ sealed class SetupEngine
         {
             if (new FileInfo(metadata).Length > 64 * 1024) return null;
             var release = JsonFiles.Read<ReleaseInfo>(metadata);
-            release.Validate(requireSecureUrl: true);
+            release.Validate(downloads: true);
             if (release.Version != installed.Version || release.BuildId != installed.BuildId)
                 return null;
             var package = Path.Combine(cache, "SeldaVio.exe");

@@ -47,8 +47,8 @@ internal sealed class UpdateClient : IDisposable
     private async Task<byte[]> ReadAsync(string url, long maximum, CancellationToken cancellationToken)
     {
         using HttpResponseMessage response = await GetAsync(url, cancellationToken);
-        await using Stream input = await response.Content.ReadAsStreamAsync(cancellationToken);
-        await using MemoryStream output = new();
+        using Stream input = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using MemoryStream output = new();
         byte[] buffer = new byte[32 * 1024];
         int read;
         while ((read = await input.ReadAsync(buffer, cancellationToken)) > 0)
@@ -101,7 +101,7 @@ internal sealed class UpdateClient : IDisposable
         foreach (ReleaseInfo release in table.Releases)
         {
             if (release is null) throw new InvalidDataException("Invalid release entry.");
-            release.Validate(requireChangelog: true);
+            release.Validate(downloads: true);
         }
         // Two entries with the same version string make the distinct count smaller than the list
         // count.
@@ -119,7 +119,7 @@ internal sealed class UpdateClient : IDisposable
     {
         using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeout.CancelAfter(TimeSpan.FromSeconds(20));
-        release.Validate(requireChangelog: true);
+        release.Validate(downloads: true);
         byte[] data = await ReadAsync(release.Changelog!.Url, 256 * 1024, timeout.Token);
         Verify(data.Length, Convert.ToHexString(SHA256.HashData(data)), release.Changelog);
         // The decoder throws on invalid UTF-8 instead of substituting replacement characters.
@@ -133,7 +133,7 @@ internal sealed class UpdateClient : IDisposable
         // The parameter is replaced by the linked token, so every later call also stops after ten
         // minutes.
         token = timeout.Token;
-        release.Validate(requireChangelog: true);
+        release.Validate(downloads: true);
         if (release.MaintenanceProtocol != 1) throw new InvalidDataException("This release needs a newer maintenance application. Download the current installer from quavotia.com.");
         string directory = Path.Combine(cacheRoot, release.Version);
         Directory.CreateDirectory(directory);
@@ -156,8 +156,8 @@ internal sealed class UpdateClient : IDisposable
             // bytes are read; a missing length is allowed and the loop below enforces the limit.
             if (response.Content.Headers.ContentLength is { } length && length != release.Installer.SizeBytes)
                 throw new InvalidDataException("Download length does not match release metadata.");
-            await using (Stream input = await response.Content.ReadAsStreamAsync(token))
-            await using (FileStream output = new(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous))
+            using (Stream input = await response.Content.ReadAsStreamAsync(token))
+            using (FileStream output = new(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous))
             {
                 byte[] buffer = new byte[64 * 1024];
                 int read;

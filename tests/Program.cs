@@ -1,0 +1,44 @@
+using System.Diagnostics;
+using Xunit;
+
+namespace QuavoTia.Setup.Tests;
+
+/// <summary>Runs the built SeldaVio.exe as the README does: under Mono with MONO_IOMAP=all.</summary>
+internal static class Built
+{
+    public static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "SeldaVio.exe");
+
+    public static int Run(params string[] args)
+    {
+        var start = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            { UseShellExecute = false };
+        start.EnvironmentVariables["MONO_IOMAP"] = "all";
+        using var process = Process.Start(start)!;
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
+    public static string Folder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "seldavio-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+}
+
+public class ProgramTests
+{
+    [Fact]
+    public void ExportPayloadListsEveryFileWithItsHash()
+    {
+        var directory = Path.Combine(Built.Folder(), "payload");
+        Assert.Equal(0, Built.Run("--export-payload", directory));
+        var manifest = JsonFiles.Read<InstallManifest>(Path.Combine(directory, "payload.json"));
+        var files = Directory.GetFiles(directory, "*", SearchOption.AllDirectories)
+            .Where(f => Path.GetFileName(f) != "payload.json").ToList();
+        Assert.Equal(files.Count, manifest.Files.Count);
+        foreach (var entry in manifest.Files)
+            Assert.Equal(JsonFiles.Hash(Path.Combine(directory, entry.RelativePath.Replace('\\', '/'))), entry.Sha256);
+        Assert.Equal("2.1.0", manifest.Version);
+    }
+}
