@@ -829,10 +829,11 @@ sealed class SetupEngine
             // The shortcut is built through the late-bound WScript.Shell COM object. Both COM
             // objects are released explicitly after saving. A failure here throws after the
             // registry values are written.
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")
+            // Mono has no COM, so there the stand-in in stubs/ builds it.
+            dynamic shell = Activator.CreateInstance((Type.GetType("Mono.Runtime") is null ? Type.GetTypeFromProgID("WScript.Shell") : typeof(WScriptShell))
                 ?? throw new IOException("Cannot create the Start menu shortcut."))!; dynamic s = shell.CreateShortcut(ShortcutPath);
             s.TargetPath = _paths.ManagerExe; s.WorkingDirectory = _paths.ManagerDirectory; s.Save();
-            Marshal.FinalReleaseComObject(s); Marshal.FinalReleaseComObject(shell);
+            if (Marshal.IsComObject(shell)) { Marshal.FinalReleaseComObject(s); Marshal.FinalReleaseComObject(shell); }
             RemoveLegacyRegistration(root);
         }
     }

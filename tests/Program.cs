@@ -8,14 +8,28 @@ internal static class Built
 {
     public static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "SeldaVio.exe");
 
-    public static int Run(params string[] args)
+    /// <summary>The repository's stubs/ folder, where the README runs the silent jobs.</summary>
+    public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs"));
+
+    public static int Run(params string[] args) => RunExe(Exe, args);
+
+    public static int RunExe(string exe, params string[] args)
     {
-        var start = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-            { UseShellExecute = false };
+        var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            { UseShellExecute = false, WorkingDirectory = Stubs };
         start.EnvironmentVariables["MONO_IOMAP"] = "all";
         using var process = Process.Start(start)!;
         process.WaitForExit();
         return process.ExitCode;
+    }
+
+    /// <summary>A new OBS folder holding the stand-in obs64.exe (OBS 31.0.0).</summary>
+    public static string Obs()
+    {
+        var root = Folder();
+        Directory.CreateDirectory(Path.Combine(root, "bin", "64bit"));
+        File.Copy(Path.Combine(Stubs, "obs-studio", "bin", "64bit", "obs64.exe"), Path.Combine(root, "bin", "64bit", "obs64.exe"));
+        return root;
     }
 
     public static string Folder()
