@@ -15,12 +15,17 @@ internal static class Built
 
     public static int RunExe(string exe, params string[] args)
     {
+        using var process = Start(exe, args);
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
+    public static Process Start(string exe, params string[] args)
+    {
         var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             { UseShellExecute = false, WorkingDirectory = Stubs };
         start.EnvironmentVariables["MONO_IOMAP"] = "all";
-        using var process = Process.Start(start)!;
-        process.WaitForExit();
-        return process.ExitCode;
+        return Process.Start(start)!;
     }
 
     /// <summary>A new OBS folder holding the stand-in obs64.exe (OBS 31.0.0).</summary>

@@ -117,6 +117,7 @@ public class SilentJobTests
 /// The built program outside isolated mode, run from stubs/ as the README says: the machine's
 /// data folder, registry, shortcut and PowerShell stand-in are all used, so these run one by one.
 /// </summary>
+[Collection("machine")]
 public class SilentProgramTests
 {
     static string Data => new MaintenancePaths().DataDirectory;
