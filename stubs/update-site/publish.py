@@ -33,9 +33,9 @@ releases = []
 for version, changelog in notes.items():
     build = os.path.join(here, "build", version)
     downloads = os.path.join(here, "www", "obs-plugin", "downloads", version)
-    release = {"schema_version": 1, "product": "quavotia-obs", "version": version,
-               "build_id": version + "-source", "architecture": "x64", "maintenance_protocol": 1,
-               "tested_obs_versions": ["30.2.3", "31.0.0"], "created_at": "2026-12-24T00:00:00+00:00"}
+    # The embedded release's metadata with this release's version and build.
+    with open(os.path.join(here, "..", "..", "src", "payload", "release.json"), encoding="utf-8") as file:
+        release = dict(json.load(file), version=version, build_id=version + "-source")
     write(os.path.join(build, "release.json"), json.dumps(release, indent=2))
     write(os.path.join(build, "CHANGELOG.md"), changelog)
     write(os.path.join(downloads, "CHANGELOG.md"), changelog)
