@@ -37,8 +37,10 @@ internal static class MaintenanceLauncher
         using (parent)
         {
             // A different start time means the ID now belongs to an unrelated process, so that
-            // process is not waited on.
-            if (parent.StartTime.ToUniversalTime().Ticks != ticks) return;
+            // process is not waited on. A parent that exits before its start time is read is gone
+            // as well.
+            try { if (parent.StartTime.ToUniversalTime().Ticks != ticks) return; }
+            catch (InvalidOperationException) { return; }
             if (!parent.WaitForExit(30_000))
                 throw new IOException("Close the previous QuavoTia maintenance window and retry.");
         }
