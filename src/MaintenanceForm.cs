@@ -118,7 +118,7 @@ sealed class MaintenanceForm : Form {
         _update.Enabled=!_busy && installed && selection!=null && UpdateSelection.CanUpdate(selection.Release.Version,manifest!.Version,maintenanceVersion); _repair.Enabled=!_busy && installed && SetupEngine.IsObsRoot(_root.Text);
         // Disable also requires the plugin DLL to be present. Any exception disables all six
         // action buttons and shows the message.
-        _rollback.Enabled=!_busy && installed; _disable.Enabled=!_busy && installed && File.Exists(PluginFiles.Target(_root.Text,"obs-plugins\\64bit\\quavotia-obs.dll")); _remove.Enabled=!_busy && installed; } catch (Exception error) { _status.Text=error.Message; _install.Enabled=_update.Enabled=_repair.Enabled=_rollback.Enabled=_disable.Enabled=_remove.Enabled=false; } }
+        _rollback.Enabled=!_busy && installed; _disable.Enabled=!_busy && installed && File.Exists(PluginFiles.Target(_root.Text,PluginFiles.Binary)); _remove.Enabled=!_busy && installed; } catch (Exception error) { _status.Text=error.Message; _install.Enabled=_update.Enabled=_repair.Enabled=_rollback.Enabled=_disable.Enabled=_remove.Enabled=false; } }
     /// <summary>
     /// Returns silently if a check or an action is already running, so the two never overlap.
     /// </summary>

@@ -224,7 +224,7 @@ sealed class SetupEngine
             // PruneSnapshots then compare it like any other build.
             if (string.IsNullOrWhiteSpace(manifest.BuildId))
             {
-                var existing = PluginFiles.Target(root, @"obs-plugins\64bit\quavotia-obs.dll");
+                var existing = PluginFiles.Target(root, PluginFiles.Binary);
                 manifest.BuildId = File.Exists(existing)
                     ? "legacy-" + JsonFiles.Hash(existing)[..12]
                     : "legacy-unknown";
@@ -234,12 +234,12 @@ sealed class SetupEngine
         // With no manifest or snapshot, a DLL alone is reported as version 0.1.0 with one entry
         // holding its current hash. Owned is not set here, and PruneSnapshots never deletes 0.1.0
         // snapshots.
-        var plugin = PluginFiles.Target(root, @"obs-plugins\64bit\quavotia-obs.dll");
+        var plugin = PluginFiles.Target(root, PluginFiles.Binary);
         return File.Exists(plugin) ? new InstallManifest
         {
             Version = "0.1.0",
             BuildId = "legacy-" + JsonFiles.Hash(plugin)[..12],
-            Files = [new FileEntry { RelativePath = @"obs-plugins\64bit\quavotia-obs.dll", Sha256 = JsonFiles.Hash(plugin) }]
+            Files = [new FileEntry { RelativePath = PluginFiles.Binary, Sha256 = JsonFiles.Hash(plugin) }]
         } : null;
     }
     /// <summary>
@@ -263,7 +263,7 @@ sealed class SetupEngine
                     throw new IOException("OBS is running. Close OBS completely, then retry.");
             }
         }
-        var dll = PluginFiles.Target(root, @"obs-plugins\64bit\quavotia-obs.dll");
+        var dll = PluginFiles.Target(root, PluginFiles.Binary);
         if (!File.Exists(dll)) return;
         // Opening with FileShare.None and ReadWrite, then closing immediately, shows that no other
         // handle holds the DLL and that it is writable. Nothing is written.
@@ -312,8 +312,8 @@ sealed class SetupEngine
             }
             manifest.Files.Add(new FileEntry { RelativePath = relative, Sha256 = JsonFiles.Hash(target) });
         }
-        Export("payload.plugin.quavotia-obs.dll", @"obs-plugins\64bit\quavotia-obs.dll");
-        Export("payload.runtime.Qt6Multimedia.dll", @"obs-plugins\64bit\Qt6Multimedia.dll");
+        Export("payload.plugin.quavotia-obs.dll", PluginFiles.Binary);
+        Export("payload.runtime.Qt6Multimedia.dll", PluginFiles.Multimedia);
         // Icons, effects and runtime plugins are exported once for each entry in DataDirectories.
         // Resource names become file names by dropping the prefix; for example,
         // "payload.icons.mic.svg" becomes icons\mic.svg.
@@ -437,7 +437,7 @@ sealed class SetupEngine
                     hash.Equals(old.Sha256, StringComparison.OrdinalIgnoreCase);
                 if (hash.Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase)) entry.Owned = owned;
                 else if (!owned && (!repair || old is null || !old.Owned ||
-                    entry.RelativePath.Equals(@"obs-plugins\64bit\Qt6Multimedia.dll", StringComparison.OrdinalIgnoreCase)))
+                    entry.RelativePath.Equals(PluginFiles.Multimedia, StringComparison.OrdinalIgnoreCase)))
                     throw new IOException("A different or modified file is not owned by this installation and will not be overwritten: " + entry.RelativePath);
             }
         }
@@ -467,7 +467,7 @@ sealed class SetupEngine
             if (previous is not null) foreach (var old in previous.Files.Where(e => e.Owned &&
                 !next.Files.Any(n => n.RelativePath.Equals(e.RelativePath, StringComparison.OrdinalIgnoreCase))))
                 DeleteIfOwned(transaction, root, old);
-            transaction.Replace(@"data\obs-plugins\quavotia-obs\install-manifest.json", stagedManifest);
+            transaction.Replace(PluginFiles.Manifest, stagedManifest);
             transaction.Commit();
         }
         // Runs only after Commit. Disabled is not set, so this state replaces one written by
@@ -496,13 +496,13 @@ sealed class SetupEngine
             m.Files.Any(f => f is null || string.IsNullOrEmpty(f.RelativePath) || string.IsNullOrEmpty(f.Sha256)) ||
             m.Files.Select(f => f.RelativePath).Distinct(StringComparer.OrdinalIgnoreCase).Count() != m.Files.Count)
             throw new InvalidDataException("Invalid plugin payload.");
-        if (!m.Files.Any(e => e.RelativePath.Equals(@"obs-plugins\64bit\quavotia-obs.dll", StringComparison.OrdinalIgnoreCase)))
+        if (!m.Files.Any(e => e.RelativePath.Equals(PluginFiles.Binary, StringComparison.OrdinalIgnoreCase)))
             throw new InvalidDataException("Plugin binary missing from payload.");
         foreach (var entry in m.Files)
         {
             // The ownership manifest path is reserved for the staged installed.json that
             // InstallPayload writes.
-            if (entry.RelativePath.Equals(@"data\obs-plugins\quavotia-obs\install-manifest.json", StringComparison.OrdinalIgnoreCase))
+            if (entry.RelativePath.Equals(PluginFiles.Manifest, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Payload must not replace its ownership manifest.");
             var file = PluginFiles.Target(directory, entry.RelativePath);
             if (!File.Exists(file) || !JsonFiles.Hash(file).Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -601,7 +601,7 @@ sealed class SetupEngine
         }
         // Without the plugin DLL among those files, no snapshot is made.
         if (!available.Any(e => e.RelativePath.Equals(
-            @"obs-plugins\64bit\quavotia-obs.dll", StringComparison.OrdinalIgnoreCase))) return;
+            PluginFiles.Binary, StringComparison.OrdinalIgnoreCase))) return;
         // Fingerprint: sorted lines of lowercased "path:hash" joined by newlines and hashed. The
         // same set of files gives the same fingerprint regardless of order or letter case.
         var fingerprint = JsonFiles.TextHash(string.Join("\n", available
@@ -718,14 +718,14 @@ sealed class SetupEngine
         SaveSnapshot(root, installed);
         // The DLL must be listed as owned in the manifest, or nothing is disabled.
         var binary = installed.Files.FirstOrDefault(e => e.RelativePath.Equals(
-            @"obs-plugins\64bit\quavotia-obs.dll", StringComparison.OrdinalIgnoreCase) && e.Owned)
+            PluginFiles.Binary, StringComparison.OrdinalIgnoreCase) && e.Owned)
             ?? throw new IOException("Plugin ownership cannot be verified.");
-        var target = PluginFiles.Target(root, @"obs-plugins\64bit\quavotia-obs.dll");
+        var target = PluginFiles.Target(root, PluginFiles.Binary);
         // A present DLL must still match the owned hash. A missing DLL does not throw here.
         if (File.Exists(target) && !JsonFiles.Hash(target).Equals(binary.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new IOException("The plugin binary has been modified and will not be removed.");
         using var transaction = new DeploymentTransaction(root, null, null);
-        transaction.Replace(@"obs-plugins\64bit\quavotia-obs.dll", null);
+        transaction.Replace(PluginFiles.Binary, null);
         transaction.Commit();
         // The saved root is full-pathed and marked Disabled. The registry entry is left unchanged.
         JsonFiles.Write(_paths.StateFile, new MaintenanceState { ObsRoot = Path.GetFullPath(root), Disabled = true });
@@ -747,8 +747,8 @@ sealed class SetupEngine
             {
                 foreach (var file in manifest.Files.Where(e => e.Owned))
                     DeleteIfOwned(transaction, root, file);
-                if (File.Exists(PluginFiles.Target(root, @"data\obs-plugins\quavotia-obs\install-manifest.json")))
-                    transaction.Replace(@"data\obs-plugins\quavotia-obs\install-manifest.json", null);
+                if (File.Exists(PluginFiles.Target(root, PluginFiles.Manifest)))
+                    transaction.Replace(PluginFiles.Manifest, null);
                 transaction.Commit();
             }
         }
